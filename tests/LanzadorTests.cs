@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using Xunit;
+
+// Runs the built launcher under Mono as the README starts it, against the stand-ins in stubs/.
+// Needs root (it writes the env file) and an X display (xvfb-run).
+public class LanzadorTests : IDisposable
+{
+    static readonly string Raiz = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    const string Env = "/usr/share/Anaquelia/anaquelia.env";
+    const string Perfil = "Anaquelia/EdgeProfile";
+    readonly List<Process> iniciados = new List<Process>();
+    readonly List<string> pedidos = new List<string>();
+
+    Process Iniciar(string archivo, string args, bool leerErrores = false)
+    {
+        var info = new ProcessStartInfo(archivo, args) { UseShellExecute = false, RedirectStandardError = leerErrores };
+        info.Environment["MONO_IOMAP"] = "all";
+        info.Environment["ProgramFiles"] = Path.Combine(Raiz, "stubs");
+        var p = Process.Start(info)!;
+        iniciados.Add(p);
+        return p;
+    }
+
+    Process Lanzador(string arg = "") => Iniciar("mono", Path.Combine(Raiz, "src/bin/Debug/net48/AbrirAnaquelia.exe") + " " + arg);
+
+    int Ejecutar(string arg = "")
+    {
+        var p = Lanzador(arg);
+        Assert.True(p.WaitForExit(40000), "the launcher did not end");
+        return p.ExitCode;
+    }
+
+    void Servidor(int puerto)
+    {
+        var p = Iniciar("python3", Path.Combine(Raiz, "stubs/servidor.py") + " " + puerto, true);
+        p.ErrorDataReceived += (s, e) => { lock (pedidos) if (e.Data != null) pedidos.Add(e.Data); };
+        p.BeginErrorReadLine();
+        Assert.True(Esperar(() => { try { new TcpClient("127.0.0.1", puerto).Dispose(); return true; } catch (SocketException) { return false; } }, 10));
+    }
+
+    static void EscribirEnv(int puerto)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Env)!);
+        File.WriteAllText(Env, "PORT = \"" + puerto + "\"\n");
+    }
+
+    int Pedidos(string linea) { lock (pedidos) return pedidos.Count(l => l.Contains("\"" + linea)); }
+
+    static bool Esperar(Func<bool> condicion, int segundos)
+    {
+        var limite = DateTime.Now.AddSeconds(segundos);
+        while (!condicion()) { if (DateTime.Now > limite) return false; Thread.Sleep(200); }
+        return true;
+    }
+
+    // The browser processes started through the msedge.exe stand-in whose command line holds marca.
+    static List<int> Edges(string marca) => Directory.GetDirectories("/proc")
+        .Select(d => int.TryParse(Path.GetFileName(d), out int pid) ? (pid, Leer(d + "/cmdline")) : (0, ""))
+        .Where(t => t.Item2.Split('\0')[0].EndsWith("msedge.exe") && t.Item2.Contains(marca)).Select(t => t.Item1).ToList();
+
+    static string Leer(string archivo) { try { return File.ReadAllText(archivo); } catch (IOException) { return ""; } }
+
+    static string Xdotool(string args)
+    {
+        var p = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true })!;
+        string salida = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        return salida;
+    }
+
+    public void Dispose()
+    {
+        foreach (int pid in Edges(Perfil)) try { Process.GetProcessById(pid).Kill(true); } catch (Exception) { }
+        foreach (var p in iniciados) try { p.Kill(true); } catch (Exception) { }
+        File.Delete(Env);
+    }
+
+    [Fact]
+    public void AbreLaAppEnElPuertoDelEnv()
+    {
+        EscribirEnv(8731);
+        Servidor(8731);
+        Assert.Equal(0, Ejecutar());
+        Assert.True(Esperar(() => Pedidos("GET / ") > 0, 20), "the browser did not ask for the app's page");
+    }
+
+    [Fact]
+    public void SinEnvUsaElPuerto3000()
+    {
+        File.Delete(Env);
+        Servidor(3000);
+        Assert.Equal(0, Ejecutar());
+        Assert.True(Esperar(() => Pedidos("GET / ") > 0, 20));
+    }
+
+    [Fact]
+    public void SinServidorAvisaYDevuelve1()
+    {
+        EscribirEnv(8732);
+        var reloj = Stopwatch.StartNew();
+        var p = Lanzador();
+        string caja = "";
+        Assert.True(Esperar(() => (caja = Xdotool("search --name ^Anaquelia$")) != "", 40), "no warning box");
+        Assert.True(reloj.Elapsed.TotalSeconds >= 19, "the box came before 20 s of attempts");
+        Xdotool("windowfocus --sync " + caja.Split('\n')[0] + " key Return");
+        Assert.True(p.WaitForExit(10000));
+        Assert.Equal(1, p.ExitCode);
+    }
+}
