@@ -103,8 +103,8 @@ public class LanzadorTests : IDisposable
         string caja = "";
         Assert.True(Esperar(() => (caja = Xdotool("search --name ^Anaquelia$")) != "", 40), "no warning box");
         Assert.True(reloj.Elapsed.TotalSeconds >= 19, "the box came before 20 s of attempts");
-        Xdotool("windowfocus --sync " + caja.Split('\n')[0] + " key Return");
-        Assert.True(p.WaitForExit(10000));
+        // The box may take its keys a moment after it appears: Return is pressed until it closes.
+        Assert.True(Esperar(() => { Xdotool("windowfocus --sync " + caja.Split('\n')[0] + " key Return"); return p.WaitForExit(1000); }, 10));
         Assert.Equal(1, p.ExitCode);
     }
 }
