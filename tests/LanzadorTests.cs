@@ -54,10 +54,9 @@ public class LanzadorTests : IDisposable
         return true;
     }
 
-    // The browser processes started through the msedge.exe stand-in whose command line holds marca.
-    static List<int> Edges(string marca) => Directory.GetDirectories("/proc")
-        .Select(d => int.TryParse(Path.GetFileName(d), out int pid) ? (pid, Leer(d + "/cmdline")) : (0, ""))
-        .Where(t => t.Item2.Split('\0')[0].EndsWith("msedge.exe") && t.Item2.Contains(marca)).Select(t => t.Item1).ToList();
+    // How many browser processes, started through the msedge.exe stand-in, have marca in their command line.
+    static int Edges(string marca) => Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _))
+        .Select(d => Leer(d + "/cmdline")).Count(l => l.Split('\0')[0].EndsWith("msedge.exe") && l.Contains(marca));
 
     static string Leer(string archivo) { try { return File.ReadAllText(archivo); } catch (IOException) { return ""; } }
 
@@ -71,19 +70,25 @@ public class LanzadorTests : IDisposable
 
     public void Dispose()
     {
-        foreach (int pid in Edges(Perfil)) try { Process.GetProcessById(pid).Kill(true); } catch (Exception) { }
+        Lanzador("--cerrar").WaitForExit(30000);
         foreach (var p in iniciados) try { p.Kill(true); } catch (Exception) { }
         File.Delete(Env);
     }
 
-    [Fact]
-    public void AbreLaAppEnElPuertoDelEnv()
+    // Opens the app on the env file's port; returns its window, once it shows the stand-in's page.
+    string AbrirApp()
     {
         EscribirEnv(8731);
         Servidor(8731);
         Assert.Equal(0, Ejecutar());
-        Assert.True(Esperar(() => Pedidos("GET / ") > 0, 20), "the browser did not ask for the app's page");
+        string ventana = "";
+        Assert.True(Esperar(() => (ventana = Xdotool("search --onlyvisible --name \"^Anaquelia local$\"")) != "", 20), "no app window");
+        Assert.True(Esperar(() => Pedidos("GET / ") == 1, 5), "the browser did not ask for the app's page");
+        return ventana;
     }
+
+    [Fact]
+    public void AbreLaAppEnElPuertoDelEnv() => AbrirApp();
 
     [Fact]
     public void SinEnvUsaElPuerto3000()
@@ -106,5 +111,51 @@ public class LanzadorTests : IDisposable
         // The box may take its keys a moment after it appears: Return is pressed until it closes.
         Assert.True(Esperar(() => { Xdotool("windowfocus --sync " + caja.Split('\n')[0] + " key Return"); return p.WaitForExit(1000); }, 10));
         Assert.Equal(1, p.ExitCode);
+    }
+
+    [Fact]
+    public void HayVentanasYCerrar()
+    {
+        AbrirApp();
+        Assert.Equal(10, Ejecutar("--hay-ventanas"));
+        var reloj = Stopwatch.StartNew();
+        Assert.Equal(0, Ejecutar("--cerrar"));
+        Assert.True(reloj.Elapsed.TotalSeconds < 8, "the window did not close on WM_CLOSE");
+        Assert.Equal(0, Ejecutar("--hay-ventanas"));
+        Assert.Equal(0, Edges(Perfil));
+    }
+
+    [Fact]
+    public void SegundaAperturaTraeLaVentanaSinOtroNavegador()
+    {
+        string ventana = AbrirApp();
+        Xdotool("windowfocus " + Xdotool("search --maxdepth 0 --name \"\""));
+        Assert.Equal(0, Ejecutar());
+        Assert.Equal(ventana, Xdotool("getwindowfocus"));
+        Thread.Sleep(2000);
+        Assert.Equal(1, Pedidos("GET / "));
+        Assert.Equal(1, Edges(Perfil));
+    }
+
+    [Fact]
+    public void EdgeSinElPerfilDeLaAppNoCuenta()
+    {
+        string perfil = Path.Combine(Path.GetTempPath(), "EdgeAjeno");
+        var ajeno = Iniciar(Path.Combine(Raiz, "stubs/Microsoft/Edge/Application/msedge.exe"), "--user-data-dir=" + perfil + " about:blank");
+        Assert.True(Esperar(() => Edges(perfil) > 0, 10));
+        Assert.Equal(0, Ejecutar("--hay-ventanas"));
+        Assert.Equal(0, Ejecutar("--cerrar"));
+        Assert.False(ajeno.HasExited);
+        ajeno.Kill(true);
+        ajeno.WaitForExit();
+        Directory.Delete(perfil, true);
+    }
+
+    [Fact]
+    public void CerrarSinNadaAbiertoTerminaEnSeguida()
+    {
+        var reloj = Stopwatch.StartNew();
+        Assert.Equal(0, Ejecutar("--cerrar"));
+        Assert.True(reloj.Elapsed.TotalSeconds < 3);
     }
 }
