@@ -18,10 +18,11 @@ static Display *pantalla(void)
     return d;
 }
 
-/* The first value and the count of a window's property of any type, or NULL. */
+/* A window's property of any type and its count of items, or NULL (also with no display). */
 static unsigned char *propiedad(Window w, const char *nombre, unsigned long *n)
 {
     Atom tipo; int formato; unsigned long resto; unsigned char *datos = NULL;
+    if (!pantalla()) return NULL;
     if (XGetWindowProperty(pantalla(), w, XInternAtom(pantalla(), nombre, False), 0, 1024, False,
             AnyPropertyType, &tipo, &formato, n, &resto, &datos) != Success || tipo == None) {
         if (datos) XFree(datos);
@@ -42,7 +43,7 @@ int EnumWindows(int (*cb)(void *, void *), void *lParam)
 unsigned int GetWindowThreadProcessId(void *h, unsigned int *pid)
 {
     unsigned long n;
-    unsigned char *datos = pantalla() ? propiedad(VENTANA(h), "_NET_WM_PID", &n) : NULL;
+    unsigned char *datos = propiedad(VENTANA(h), "_NET_WM_PID", &n);
     *pid = datos && n ? (unsigned int)*(unsigned long *)datos : 0;
     if (datos) XFree(datos);
     return *pid;
@@ -57,7 +58,7 @@ int IsWindowVisible(void *h)
 int GetWindowTextLength(void *h)
 {
     unsigned long n = 0;
-    unsigned char *datos = pantalla() ? propiedad(VENTANA(h), "WM_NAME", &n) : NULL;
+    unsigned char *datos = propiedad(VENTANA(h), "WM_NAME", &n);
     if (datos) XFree(datos);
     return datos ? (int)n : 0;
 }
@@ -65,7 +66,7 @@ int GetWindowTextLength(void *h)
 int IsIconic(void *h)
 {
     unsigned long n;
-    unsigned char *datos = pantalla() ? propiedad(VENTANA(h), "WM_STATE", &n) : NULL;
+    unsigned char *datos = propiedad(VENTANA(h), "WM_STATE", &n);
     int iconica = datos && n && *(unsigned long *)datos == IconicState;
     if (datos) XFree(datos);
     return iconica;
