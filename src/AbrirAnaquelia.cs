@@ -133,7 +133,7 @@ internal static class AbrirAnaquelia
     {
         try
         {
-            var req = (HttpWebRequest)WebRequest.Create(url + "/api/setup/estado");
+            var req = WebRequest.Create(url + "/api/setup/estado");
             req.Timeout = 2000;
             req.Proxy = null;
             using (req.GetResponse()) { }
