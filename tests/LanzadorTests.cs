@@ -12,6 +12,9 @@ public class LanzadorTests : IDisposable
     readonly List<Process> iniciados = new List<Process>();
     readonly List<string> pedidos = new List<string>();
 
+    // File.Delete(Env) throws where the folder is missing, as on a new machine.
+    public LanzadorTests() => Directory.CreateDirectory(Path.GetDirectoryName(Env)!);
+
     Process Iniciar(string archivo, string args, bool leerErrores = false)
     {
         var info = new ProcessStartInfo(archivo, args) { UseShellExecute = false, RedirectStandardError = leerErrores };
@@ -41,7 +44,6 @@ public class LanzadorTests : IDisposable
 
     static void EscribirEnv(int puerto)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Env)!);
         File.WriteAllText(Env, "PORT = \"" + puerto + "\"\n");
     }
 
